@@ -21,8 +21,6 @@ namespace CommunicationSettings.Security
 
         internal static byte[] Encrypt(string text)
         {
-            byte[] result;
-
             var inOriginal = new byte[ArraySize];
             var identifier = new byte[ArraySize];
 
@@ -47,7 +45,7 @@ namespace CommunicationSettings.Security
 
                 int size = Marshal.ReadInt32(outputSizePtr, 0);
 
-                result = Enumerable.Range(0, size).Select(i => Marshal.ReadByte(outputPtr, i)).ToArray();
+                return Enumerable.Range(0, size).Select(i => Marshal.ReadByte(outputPtr, i)).ToArray();
             }
             finally
             {
@@ -56,13 +54,10 @@ namespace CommunicationSettings.Security
                 Marshal.FreeHGlobal(outputPtr);
                 Marshal.FreeHGlobal(outputSizePtr);
             }
-            return result;
         }
 
         internal static byte[] EncryptP12(string text)
         {
-            byte[] result;
-
             var inOriginal = new byte[ArraySize];
             int inBufferSize = System.Text.Encoding.UTF8.GetBytes(text, 0, text.Length, inOriginal, 0);
 
@@ -82,7 +77,7 @@ namespace CommunicationSettings.Security
                 }
 
                 int size = Marshal.ReadInt32(outputSizePtr, 0);
-                result = Enumerable.Range(0, size).Select(i => Marshal.ReadByte(outputPtr, i)).ToArray();
+                return Enumerable.Range(0, size).Select(i => Marshal.ReadByte(outputPtr, i)).ToArray();
             }
             finally
             {
@@ -90,7 +85,6 @@ namespace CommunicationSettings.Security
                 Marshal.FreeHGlobal(outputPtr);
                 Marshal.FreeHGlobal(outputSizePtr);
             }
-            return result;
         }
 
         private static bool Is64BitSystem()
